@@ -1,0 +1,7 @@
+namespace FipService
+{
+    public class ErrorRes
+    {
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,525 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+using System.Web;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Channels;
+using System.Collections;
+
+using System.Security.Cryptography;
+
+using Newtonsoft.Json;
+using Oracle.ManagedDataAccess.Client;
+using System.Configuration;
+using System.Runtime.Serialization;
+using System.Globalization;
+
+namespace FipService
+{
+    public class FIDataRange
+    {
+        public string from { get; set; }
+        public string to { get; set; }
+    }
+
+    public class Account
+    {
+        public string policyNumber { get; set; }
+    }
+
+    public class ReqStruct
+    {
+        public string ver { get; set; }
+        public string timestamp { get; set; }
+        public string txnid { get; set; }
+        public FIDataRange FIDataRange { get; set; }
+        public List<Account> Accounts { get; set; }
+    }
+
+    public class Account_Resp
+    {
+        public string linkRefNumber { get; set; }
+        public string maskedAccNumber { get; set; }
+        public AccountData accountData { get; set; }
+    }
+
+    public class AccountData
+    {
+        public Profile profile { get; set; }
+        public Summary Summary { get; set; }
+        public Transactions transactions { get; set; }
+    }
+
+    public class ContractClause
+    {
+        public string title { get; set; }
+        public string subLimit { get; set; }
+        public string conditions { get; set; }
+        public string exlcusions { get; set; }
+        public string amount { get; set; }
+        public string description { get; set; }
+    }
+
+    public class ContractClauses
+    {
+        public List<ContractClause> contractClause { get; set; }
+    }
+
+    public class Cover
+    {
+        public string amount { get; set; }
+        public string description { get; set; }
+    }
+
+    public class Covers
+    {
+        public List<Cover> cover { get; set; }
+    }
+
+    public class FipDatum
+    {
+        public string fipId { get; set; }
+        public List<Account_Resp> accounts { get; set; }
+    }
+
+    public class Holder
+    {
+        public string name { get; set; }
+        public string dob { get; set; }
+        public string mobile { get; set; }
+        public string nominee { get; set; }
+        public object landline { get; set; }
+        public string address { get; set; }
+        public string email { get; set; }
+        public string pan { get; set; }
+        public bool ckycCompliance { get; set; }
+        public int rank { get; set; }
+    }
+
+    public class Holders
+    {
+        public string type { get; set; }
+        public List<Holder> holder { get; set; }
+    }
+
+    public class MoneyBack
+    {
+        public string date { get; set; }
+        public string amount { get; set; }
+        public string description { get; set; }
+    }
+
+    public class MoneyBacks
+    {
+        public List<MoneyBack> moneyBack { get; set; }
+    }
+
+    public class Profile
+    {
+        public Holders holders { get; set; }
+        public Riders Riders { get; set; }
+    }
+
+    public class Rider
+    {
+        public string riderType { get; set; }
+        public int sumAssured { get; set; }
+        public int tenureYears { get; set; }
+        public int tenureMonths { get; set; }
+        public decimal premiumAmount { get; set; }
+        public string policyStartDate { get; set; }
+        public string policyEndDate { get; set; }
+    }
+
+    public class Riders
+    {
+        public List<Rider> Rider { get; set; }
+    }
+
+    public class RespStruct
+    {
+        public string ver { get; set; }
+        public string timestamp { get; set; }
+        public string txnid { get; set; }
+        public string outputFormat { get; set; }
+        public List<FipDatum> fipData { get; set; }
+    }
+
+    public class Summary
+    {
+        public string policyName { get; set; }
+        public string policyNumber { get; set; }
+        public string eiaNumber { get; set; }
+        public string sumAssured { get; set; }
+        public string coverAmount { get; set; }
+        public string tenureMonths { get; set; }
+        public string tenureYears { get; set; }
+        public string premiumAmount { get; set; }
+        public string policyStartDate { get; set; }
+        public string policyType { get; set; }
+        public string coverType { get; set; }
+        public string premiumFrequency { get; set; }
+        public string premiumPaymentYears { get; set; }
+        public string premiumPaymentMonths { get; set; }
+        public string maturityDate { get; set; }
+        public string maturityBenefit { get; set; }
+        public MoneyBacks moneyBacks { get; set; }
+        public ContractClauses contractClauses { get; set; }
+        public Covers covers { get; set; }
+    }
+
+    public class Transaction
+    {
+        public string txnId { get; set; }
+        public string txnDate { get; set; }
+        public string narration { get; set; }
+        public string type { get; set; }
+        public string amount { get; set; }
+    }
+
+    public class Transactions
+    {
+        public string startDate { get; set; }
+        public string endDate { get; set; }
+        public List<Transaction> transaction { get; set; }
+    }
+
+
+    public class Service1 : IService1
+    {
+        public System.ServiceModel.Channels.Message GetData(ReqStruct req)
+        {
+            try
+            {
+                string sqlQuery1 = "select * from VW_INSURANCE_PROFILE__HOLDER_MV where policy_number = :policyNumber";
+
+                string sqlQuery2 = "SELECT * FROM VW_INSURANCE_PROFILE_RIDER_MV WHERE policy_number = :policyNumber";
+
+                string sqlQuery3 = "SELECT * FROM VW_Insurance_Summary_MV WHERE POLICYNUMBER = :policyNumber";
+
+                string sqlQuery4 = "SELECT * FROM VW_INSURANCE_Transactions_CLAIM_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
+
+                string sqlQuery5 = "SELECT * FROM VW_INSURANCE_Transactions_COllection_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
+
+                string sqlQuery6 = "SELECT * FROM VW_INSURANCE_Transactions_PAYMENT_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
+
+                RespStruct resp = new RespStruct();
+                string connectionString = ConfigurationManager.ConnectionStrings["conOracle_Live"].ConnectionString.ToString();
+
+                DateTime fromDateParsed = DateTime.Parse(req.FIDataRange.from);
+                string fromDate = fromDateParsed.ToString("dd/MM/yyyy");
+
+                DateTime toDateParsed = DateTime.Parse(req.FIDataRange.to);
+                string toDate = toDateParsed.ToString("dd/MM/yyyy");
+
+                FIDataRange txnrange = new FIDataRange();
+                txnrange = req.FIDataRange;
+                string source = txnrange.from.ToString();
+                string txnfromDate = DateTime.ParseExact(source, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
+                source = txnrange.to.ToString();
+                string txntoDate = DateTime.ParseExact(source, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
+
+                Account acc = req.Accounts[0];
+                resp.ver = "1.1.2";
+                resp.timestamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                Guid g = Guid.NewGuid();
+                string GuildString = g.ToString("D").Substring(0, 8) + "-" + g.ToString("D").Substring(9, 4) + "-" + g.ToString("D").Substring(14, 4) + "-" + g.ToString("D").Substring(19, 4) + "-" + g.ToString("D").Substring(24);
+
+                resp.txnid = GuildString;
+                resp.outputFormat = "json";
+
+                List<FipDatum> fd = new List<FipDatum>();
+                FipDatum _fd = new FipDatum();
+                _fd.fipId = "ALIC0BEYXXX";
+                List<Account_Resp> acc_res = new List<Account_Resp>();
+                Account_Resp _acc_res = new Account_Resp();
+                _acc_res.linkRefNumber = "612c8488-f81e-42b3-9b62-7ae5ecc8b3f5";
+                _acc_res.maskedAccNumber = "XXXXXXXXXXXXXX7771";
+                AccountData AD = new AccountData();
+                Profile Profile = new Profile();
+                Holders holders = new Holders();
+                holders.type = "Single";
+                List<Holder> _Holder = new List<Holder>();
+
+                DataTable dt1;
+                dt1 = ReturnDt(sqlQuery1, connectionString, acc.policyNumber.Trim());
+
+                foreach (DataRow drow in dt1.Rows)
+                {
+                    Holder Htemp = new Holder();
+
+                    Htemp.name = drow["POLICY HOLDER NAME"].ToString();
+                    Htemp.dob = drow["POLICY HOLDER DOB"].ToString();
+                    Htemp.mobile = drow["TELEPHONE_1"].ToString();
+                    Htemp.nominee = drow["Nominee name"].ToString();
+                    Htemp.landline = drow["Landline Number"].ToString();
+                    Htemp.address = drow["Address Line 1"].ToString() + drow["Address Line 2"].ToString() + drow["Address Line 3"].ToString();
+                    Htemp.email = drow["EMAIL1"].ToString();
+                    Htemp.pan = drow["PAN Number"].ToString();
+
+                    var datatype = drow["CKYC Status"].GetType();
+
+                    if (datatype == typeof(Boolean))
+                        Htemp.ckycCompliance = Boolean.Parse(drow["CKYC Status"].ToString());
+
+                    _Holder.Add(Htemp);
+                }
+                holders.holder = _Holder;
+                Profile.holders = holders;
+
+
+                DataTable dt2 = new DataTable();
+                List<Rider> _Rider = new List<Rider>();
+                Riders _Riders = new Riders();
+
+                dt2 = ReturnDt(sqlQuery2, connectionString, acc.policyNumber.Trim());
+
+                foreach (DataRow drow in dt2.Rows)
+                {
+                    Rider _rider = new Rider();
+                    _rider.riderType = drow["RIDERTYPE"].ToString();
+                    _rider.sumAssured = Int32.Parse(drow["SUMASSURED"].ToString());
+                    _rider.tenureYears = Int32.Parse(drow["TENUREYEARS"].ToString());
+                    _rider.tenureMonths = Int32.Parse(drow["TENUREMONTHS"].ToString());
+                    var type = drow["PREMIUMAMOUNT"].GetType();
+                
+                    if(type == typeof(decimal))
+                        _rider.premiumAmount = decimal.Parse(drow["PREMIUMAMOUNT"].ToString());
+                    
+                    _rider.policyStartDate = drow["POLICYSTARTDATE"].ToString();
+                    _rider.policyEndDate = drow["POLICYENDDATE"].ToString();
+                    _Rider.Add(_rider);
+
+                }
+                _Riders.Rider = _Rider;
+                Profile.Riders = _Riders;
+
+                Summary summary = new Summary();
+
+                DataTable dt3 = new DataTable();
+                dt3 = ReturnDt(sqlQuery3, connectionString, acc.policyNumber.Trim());
+
+                foreach (DataRow drow in dt3.Rows)
+                {
+                    summary.policyName = drow["POLICYNAME"].ToString();
+                    summary.policyNumber = drow["POLICYNUMBER"].ToString();
+                    summary.eiaNumber = drow["EIANUMBER"].ToString();
+                    summary.sumAssured = drow["SUMASSURED"].ToString();
+                    summary.coverAmount = drow["COVERAMOUNT"].ToString(); 
+                    summary.tenureMonths = drow["TENUREMONTHS"].ToString();
+                    summary.tenureYears = drow["TENUREYEARS"].ToString(); 
+                    summary.premiumAmount = drow["PREMIUMAMOUNT"].ToString(); 
+                    summary.policyStartDate = drow["POLICYSTARTDATE"].ToString();
+                    summary.policyType = drow["POLICYTYPE"].ToString(); 
+                    summary.coverType = drow["COVERTYPE"].ToString(); 
+                    summary.premiumFrequency = drow["PREMIUMFREQUENCY"].ToString();
+                    summary.premiumPaymentYears = drow["PREMIUMPAYMENTYEARS"].ToString();
+                    summary.premiumPaymentMonths = drow["PREMIUMPAYMENTMONTHS"].ToString();
+                    summary.maturityDate = drow["MATURITYDATE"].ToString();
+                    summary.maturityBenefit = drow["MATURITYBENEFIT"].ToString();
+
+                }
+
+                AD.Summary = summary;
+                AD.profile = Profile;
+
+                Transactions Trans = new Transactions();
+                Trans.startDate = txnfromDate;
+                Trans.endDate = txntoDate;
+                List<Transaction> transactions = new List<Transaction>();
+
+                DataTable collection = new DataTable();
+                DataTable Claim = new DataTable();
+                DataTable Payment = new DataTable();
+
+                collection = ReturnDt(sqlQuery5, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                Claim = ReturnDt(sqlQuery4, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                Payment = ReturnDt(sqlQuery6, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+
+                foreach (DataRow drow in collection.Rows)
+                {
+                    Transaction _transactions = new Transaction();
+                    _transactions.txnId = drow["TXNID"].ToString();
+                    _transactions.txnDate = drow["TXNDATE"].ToString();  
+                    _transactions.narration = "Collection";
+                    _transactions.type = drow["TYPE"].ToString();
+                    _transactions.amount = drow["AMOUNT"].ToString(); 
+                    transactions.Add(_transactions);
+                }
+
+                foreach (DataRow drow in Claim.Rows)
+                {
+                    Transaction _transactions = new Transaction();
+                    _transactions.txnId = drow["TXNID"].ToString();
+                    _transactions.txnDate = drow["TXNDATE"].ToString(); 
+                    _transactions.narration = "Claim";
+                    _transactions.type = drow["TYPE"].ToString();
+                    _transactions.amount = drow["Total Approved Amount"].ToString(); 
+                    transactions.Add(_transactions);
+                }
+
+                foreach (DataRow drow in Payment.Rows)
+                {
+                    Transaction _transactions = new Transaction();
+                    _transactions.txnId = drow["TXNID"].ToString();
+                    _transactions.txnDate = drow["TXNDATE"].ToString(); 
+                    _transactions.narration = "Payment";
+                    _transactions.type = drow["TYPE"].ToString(); 
+                    _transactions.amount = drow["AMOUNT"].ToString(); 
+                    transactions.Add(_transactions);
+                }
+
+                Trans.transaction = transactions;
+                AD.transactions = Trans;
+
+                _acc_res.accountData = AD;
+
+                MoneyBack moneyBack = new MoneyBack();
+                moneyBack.amount = "";
+                moneyBack.date = "";
+                moneyBack.description = "";
+
+                List<MoneyBack> _moneyBack = new List<MoneyBack>();
+                _moneyBack.Add(moneyBack);
+
+                MoneyBacks mbs = new MoneyBacks();
+                mbs.moneyBack = _moneyBack;
+                summary.moneyBacks = mbs;
+
+
+                ContractClause cc1 = new ContractClause();
+                cc1.title = "";
+                cc1.subLimit = "";
+                cc1.conditions = "";
+                cc1.exlcusions = "";
+                cc1.amount = "";
+                cc1.description = "";
+
+                List<ContractClause> cc = new List<ContractClause>();
+                cc.Add(cc1);
+
+                ContractClauses cc2 = new ContractClauses();
+                cc2.contractClause = cc;
+                summary.contractClauses = cc2;
+
+                Cover c1 = new Cover();
+                c1.amount = "";
+                c1.description = "";
+
+                List<Cover> c = new List<Cover>();
+                c.Add(c1);
+
+                Covers c2 = new Covers();
+                c2.cover = c;
+                summary.covers = c2;
+
+                acc_res.Add(_acc_res);
+
+                _fd.accounts = acc_res;
+                fd.Add(_fd);
+
+                resp.fipData = fd;
+
+
+
+
+                ////Response Log
+
+                Hashtable htbl=new Hashtable();
+                OTP_Trigger.DAL DAL = new OTP_Trigger.DAL();
+                try
+                {
+                    string respmessage = JsonConvert.SerializeObject(resp);
+                    string reqMessage = JsonConvert.SerializeObject(req);     
+                    htbl.Clear();
+                    htbl.Add("@RequestUri", HttpContext.Current.Request.Url.ToString());
+                    htbl.Add("@RequestMessage", reqMessage);
+                    int id = DAL.execute_sprc_with_return("sp_TPA_InsertServiceLog", htbl);
+
+                    htbl.Clear();
+                    htbl.Add("@Id", id);
+                    htbl.Add("@ResMessage", respmessage);
+                    DAL.execute_sprc("SP_UpdateLogs", htbl);
+
+                    Message msg1 = WebOperationContext.Current.CreateTextResponse(respmessage, "application/json; charset=utf-8", Encoding.UTF8);
+                    return msg1;
+                }
+                catch (Exception ex)
+                {
+                    string message = ex.Message;
+                    Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                    return msg1;
+                }
+            }
+            catch (FormatException ex)
+            {
+                string message = ex.Message;
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                return msg1;
+            }
+            catch (SerializationException)
+            {
+                string message = "Invalid JSON format in the request.";
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                return msg1;
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message;
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                return msg1;
+            }
+        }
+
+        //// Method of execution of all type of select queries.
+
+        public static DataTable ReturnDt(string sqlQuery, string connString, string policyNum, string fromDate = null, string toDate = null)
+        {
+            DataTable dt = new DataTable();
+            using (OracleConnection con = new OracleConnection(connString))
+            {
+                using (OracleCommand cmd = new OracleCommand(sqlQuery, con))
+                {
+                    if (System.Text.RegularExpressions.Regex.IsMatch(policyNum, "^[a-zA-Z0-9_\"-]{1,30}$"))
+                    {
+                        cmd.CommandType = CommandType.Text;
+                        cmd.Parameters.Add(new OracleParameter(":policyNumber", policyNum));
+
+                        if (!string.IsNullOrEmpty(fromDate))
+                        {
+                            cmd.Parameters.Add(new OracleParameter(":fromDate", fromDate));
+                            cmd.Parameters.Add(new OracleParameter(":toDate", toDate));
+                        }
+
+                        using (OracleDataAdapter sda = new OracleDataAdapter(cmd))
+                        {
+                            try
+                            {
+                                con.Open();
+                                dt = new DataTable();
+                                sda.Fill(dt);
+                            }
+                            catch (Exception)
+                            {
+                                throw new Exception("Unexpected error Occured.");
+                            }
+                            finally
+                            {
+                                con.Close();
+                            }
+                        }
+                    }
+                    else
+                        throw new WebFaultException<string>("Invalid Input.", System.Net.HttpStatusCode.NotFound);
+                }
+            }
+            return dt;
+        }
+    }
+}
