@@ -212,10 +212,10 @@ namespace FipService
                 RespStruct resp = new RespStruct();
                 string connectionString = ConfigurationManager.ConnectionStrings["conOracle_Live"].ConnectionString.ToString();
 
-                DateTime fromDateParsed = DateTime.Parse(req.FIDataRange.from);
+                DateTime fromDateParsed = DateTime.Parse(req.FIDataRange.from, null, DateTimeStyles.AdjustToUniversal);
                 string fromDate = fromDateParsed.ToString("dd/MM/yyyy");
 
-                DateTime toDateParsed = DateTime.Parse(req.FIDataRange.to);
+                DateTime toDateParsed = DateTime.Parse(req.FIDataRange.to, null, DateTimeStyles.AdjustToUniversal);
                 string toDate = toDateParsed.ToString("dd/MM/yyyy");
 
                 FIDataRange txnrange = new FIDataRange();
@@ -225,7 +225,6 @@ namespace FipService
                 source = txnrange.to.ToString();
                 string txntoDate = DateTime.ParseExact(source, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
 
-                Account acc = req.Accounts[0];
                 resp.ver = "1.1.2";
                 resp.timestamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fff");
                 Guid g = Guid.NewGuid();
@@ -238,188 +237,193 @@ namespace FipService
                 FipDatum _fd = new FipDatum();
                 _fd.fipId = "ALIC0BEYXXX";
                 List<Account_Resp> acc_res = new List<Account_Resp>();
-                Account_Resp _acc_res = new Account_Resp();
-                _acc_res.linkRefNumber = "612c8488-f81e-42b3-9b62-7ae5ecc8b3f5";
-                _acc_res.maskedAccNumber = "XXXXXXXXXXXXXX7771";
-                AccountData AD = new AccountData();
-                Profile Profile = new Profile();
-                Holders holders = new Holders();
-                holders.type = "Single";
-                List<Holder> _Holder = new List<Holder>();
-
-                DataTable dt1;
-                dt1 = ReturnDt(sqlQuery1, connectionString, acc.policyNumber.Trim());
-
-                foreach (DataRow drow in dt1.Rows)
+                foreach (Account acc in req.Accounts)
                 {
-                    Holder Htemp = new Holder();
+                    Account_Resp _acc_res = new Account_Resp();
+                    _acc_res.linkRefNumber = "612c8488-f81e-42b3-9b62-7ae5ecc8b3f5";
+                    _acc_res.maskedAccNumber = "XXXXXXXXXXXXXX7771";
+                    AccountData AD = new AccountData();
+                    Profile Profile = new Profile();
+                    Holders holders = new Holders();
+                    holders.type = "Single";
+                    List<Holder> _Holder = new List<Holder>();
 
-                    Htemp.name = drow["POLICY HOLDER NAME"].ToString();
-                    Htemp.dob = drow["POLICY HOLDER DOB"].ToString();
-                    Htemp.mobile = drow["TELEPHONE_1"].ToString();
-                    Htemp.nominee = drow["Nominee name"].ToString();
-                    Htemp.landline = drow["Landline Number"].ToString();
-                    Htemp.address = drow["Address Line 1"].ToString() + drow["Address Line 2"].ToString() + drow["Address Line 3"].ToString();
-                    Htemp.email = drow["EMAIL1"].ToString();
-                    Htemp.pan = drow["PAN Number"].ToString();
+                    DataTable dt1;
+                    dt1 = ReturnDt(sqlQuery1, connectionString, acc.policyNumber.Trim());
 
-                    var datatype = drow["CKYC Status"].GetType();
+                    foreach (DataRow drow in dt1.Rows)
+                    {
+                        Holder Htemp = new Holder();
 
-                    if (datatype == typeof(Boolean))
-                        Htemp.ckycCompliance = Boolean.Parse(drow["CKYC Status"].ToString());
+                        Htemp.name = drow["POLICY HOLDER NAME"].ToString();
+                        Htemp.dob = drow["POLICY HOLDER DOB"].ToString();
+                        Htemp.mobile = drow["TELEPHONE_1"].ToString();
+                        Htemp.nominee = drow["Nominee name"].ToString();
+                        Htemp.landline = drow["Landline Number"].ToString();
+                        Htemp.address = drow["Address Line 1"].ToString() + drow["Address Line 2"].ToString() + drow["Address Line 3"].ToString();
+                        Htemp.email = drow["EMAIL1"].ToString();
+                        Htemp.pan = drow["PAN Number"].ToString();
 
-                    _Holder.Add(Htemp);
-                }
-                holders.holder = _Holder;
-                Profile.holders = holders;
+                        var datatype = drow["CKYC Status"].GetType();
+
+                        if (datatype == typeof(Boolean) || datatype == typeof(string))
+                            Htemp.ckycCompliance = Boolean.TryParse(drow["CKYC Status"].ToString(), out bool ckyc) && ckyc;
+                        else if (datatype != typeof(DBNull))
+                            Htemp.ckycCompliance = Convert.ToBoolean(drow["CKYC Status"]);
+
+                        _Holder.Add(Htemp);
+                    }
+                    holders.holder = _Holder;
+                    Profile.holders = holders;
 
 
-                DataTable dt2 = new DataTable();
-                List<Rider> _Rider = new List<Rider>();
-                Riders _Riders = new Riders();
+                    DataTable dt2 = new DataTable();
+                    List<Rider> _Rider = new List<Rider>();
+                    Riders _Riders = new Riders();
 
-                dt2 = ReturnDt(sqlQuery2, connectionString, acc.policyNumber.Trim());
+                    dt2 = ReturnDt(sqlQuery2, connectionString, acc.policyNumber.Trim());
 
-                foreach (DataRow drow in dt2.Rows)
-                {
-                    Rider _rider = new Rider();
-                    _rider.riderType = drow["RIDERTYPE"].ToString();
-                    _rider.sumAssured = Int32.Parse(drow["SUMASSURED"].ToString());
-                    _rider.tenureYears = Int32.Parse(drow["TENUREYEARS"].ToString());
-                    _rider.tenureMonths = Int32.Parse(drow["TENUREMONTHS"].ToString());
-                    var type = drow["PREMIUMAMOUNT"].GetType();
+                    foreach (DataRow drow in dt2.Rows)
+                    {
+                        Rider _rider = new Rider();
+                        _rider.riderType = drow["RIDERTYPE"].ToString();
+                        _rider.sumAssured = Int32.Parse(drow["SUMASSURED"].ToString());
+                        _rider.tenureYears = Int32.Parse(drow["TENUREYEARS"].ToString());
+                        _rider.tenureMonths = Int32.Parse(drow["TENUREMONTHS"].ToString());
+                        var type = drow["PREMIUMAMOUNT"].GetType();
                 
-                    if(type == typeof(decimal))
-                        _rider.premiumAmount = decimal.Parse(drow["PREMIUMAMOUNT"].ToString());
+                        if(type == typeof(decimal))
+                            _rider.premiumAmount = decimal.Parse(drow["PREMIUMAMOUNT"].ToString());
                     
-                    _rider.policyStartDate = drow["POLICYSTARTDATE"].ToString();
-                    _rider.policyEndDate = drow["POLICYENDDATE"].ToString();
-                    _Rider.Add(_rider);
+                        _rider.policyStartDate = drow["POLICYSTARTDATE"].ToString();
+                        _rider.policyEndDate = drow["POLICYENDDATE"].ToString();
+                        _Rider.Add(_rider);
 
+                    }
+                    _Riders.Rider = _Rider;
+                    Profile.Riders = _Riders;
+
+                    Summary summary = new Summary();
+
+                    DataTable dt3 = new DataTable();
+                    dt3 = ReturnDt(sqlQuery3, connectionString, acc.policyNumber.Trim());
+
+                    foreach (DataRow drow in dt3.Rows)
+                    {
+                        summary.policyName = drow["POLICYNAME"].ToString();
+                        summary.policyNumber = drow["POLICYNUMBER"].ToString();
+                        summary.eiaNumber = drow["EIANUMBER"].ToString();
+                        summary.sumAssured = drow["SUMASSURED"].ToString();
+                        summary.coverAmount = drow["COVERAMOUNT"].ToString(); 
+                        summary.tenureMonths = drow["TENUREMONTHS"].ToString();
+                        summary.tenureYears = drow["TENUREYEARS"].ToString(); 
+                        summary.premiumAmount = drow["PREMIUMAMOUNT"].ToString(); 
+                        summary.policyStartDate = drow["POLICYSTARTDATE"].ToString();
+                        summary.policyType = drow["POLICYTYPE"].ToString(); 
+                        summary.coverType = drow["COVERTYPE"].ToString(); 
+                        summary.premiumFrequency = drow["PREMIUMFREQUENCY"].ToString();
+                        summary.premiumPaymentYears = drow["PREMIUMPAYMENTYEARS"].ToString();
+                        summary.premiumPaymentMonths = drow["PREMIUMPAYMENTMONTHS"].ToString();
+                        summary.maturityDate = drow["MATURITYDATE"].ToString();
+                        summary.maturityBenefit = drow["MATURITYBENEFIT"].ToString();
+
+                    }
+
+                    AD.Summary = summary;
+                    AD.profile = Profile;
+
+                    Transactions Trans = new Transactions();
+                    Trans.startDate = txnfromDate;
+                    Trans.endDate = txntoDate;
+                    List<Transaction> transactions = new List<Transaction>();
+
+                    DataTable collection = new DataTable();
+                    DataTable Claim = new DataTable();
+                    DataTable Payment = new DataTable();
+
+                    collection = ReturnDt(sqlQuery5, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    Claim = ReturnDt(sqlQuery4, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    Payment = ReturnDt(sqlQuery6, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+
+                    foreach (DataRow drow in collection.Rows)
+                    {
+                        Transaction _transactions = new Transaction();
+                        _transactions.txnId = drow["TXNID"].ToString();
+                        _transactions.txnDate = drow["TXNDATE"].ToString();  
+                        _transactions.narration = "Collection";
+                        _transactions.type = drow["TYPE"].ToString();
+                        _transactions.amount = drow["AMOUNT"].ToString(); 
+                        transactions.Add(_transactions);
+                    }
+
+                    foreach (DataRow drow in Claim.Rows)
+                    {
+                        Transaction _transactions = new Transaction();
+                        _transactions.txnId = drow["TXNID"].ToString();
+                        _transactions.txnDate = drow["TXNDATE"].ToString(); 
+                        _transactions.narration = "Claim";
+                        _transactions.type = drow["TYPE"].ToString();
+                        _transactions.amount = drow["Total Approved Amount"].ToString(); 
+                        transactions.Add(_transactions);
+                    }
+
+                    foreach (DataRow drow in Payment.Rows)
+                    {
+                        Transaction _transactions = new Transaction();
+                        _transactions.txnId = drow["TXNID"].ToString();
+                        _transactions.txnDate = drow["TXNDATE"].ToString(); 
+                        _transactions.narration = "Payment";
+                        _transactions.type = drow["TYPE"].ToString(); 
+                        _transactions.amount = drow["AMOUNT"].ToString(); 
+                        transactions.Add(_transactions);
+                    }
+
+                    Trans.transaction = transactions;
+                    AD.transactions = Trans;
+
+                    _acc_res.accountData = AD;
+
+                    MoneyBack moneyBack = new MoneyBack();
+                    moneyBack.amount = "";
+                    moneyBack.date = "";
+                    moneyBack.description = "";
+
+                    List<MoneyBack> _moneyBack = new List<MoneyBack>();
+                    _moneyBack.Add(moneyBack);
+
+                    MoneyBacks mbs = new MoneyBacks();
+                    mbs.moneyBack = _moneyBack;
+                    summary.moneyBacks = mbs;
+
+
+                    ContractClause cc1 = new ContractClause();
+                    cc1.title = "";
+                    cc1.subLimit = "";
+                    cc1.conditions = "";
+                    cc1.exlcusions = "";
+                    cc1.amount = "";
+                    cc1.description = "";
+
+                    List<ContractClause> cc = new List<ContractClause>();
+                    cc.Add(cc1);
+
+                    ContractClauses cc2 = new ContractClauses();
+                    cc2.contractClause = cc;
+                    summary.contractClauses = cc2;
+
+                    Cover c1 = new Cover();
+                    c1.amount = "";
+                    c1.description = "";
+
+                    List<Cover> c = new List<Cover>();
+                    c.Add(c1);
+
+                    Covers c2 = new Covers();
+                    c2.cover = c;
+                    summary.covers = c2;
+
+                    acc_res.Add(_acc_res);
                 }
-                _Riders.Rider = _Rider;
-                Profile.Riders = _Riders;
-
-                Summary summary = new Summary();
-
-                DataTable dt3 = new DataTable();
-                dt3 = ReturnDt(sqlQuery3, connectionString, acc.policyNumber.Trim());
-
-                foreach (DataRow drow in dt3.Rows)
-                {
-                    summary.policyName = drow["POLICYNAME"].ToString();
-                    summary.policyNumber = drow["POLICYNUMBER"].ToString();
-                    summary.eiaNumber = drow["EIANUMBER"].ToString();
-                    summary.sumAssured = drow["SUMASSURED"].ToString();
-                    summary.coverAmount = drow["COVERAMOUNT"].ToString(); 
-                    summary.tenureMonths = drow["TENUREMONTHS"].ToString();
-                    summary.tenureYears = drow["TENUREYEARS"].ToString(); 
-                    summary.premiumAmount = drow["PREMIUMAMOUNT"].ToString(); 
-                    summary.policyStartDate = drow["POLICYSTARTDATE"].ToString();
-                    summary.policyType = drow["POLICYTYPE"].ToString(); 
-                    summary.coverType = drow["COVERTYPE"].ToString(); 
-                    summary.premiumFrequency = drow["PREMIUMFREQUENCY"].ToString();
-                    summary.premiumPaymentYears = drow["PREMIUMPAYMENTYEARS"].ToString();
-                    summary.premiumPaymentMonths = drow["PREMIUMPAYMENTMONTHS"].ToString();
-                    summary.maturityDate = drow["MATURITYDATE"].ToString();
-                    summary.maturityBenefit = drow["MATURITYBENEFIT"].ToString();
-
-                }
-
-                AD.Summary = summary;
-                AD.profile = Profile;
-
-                Transactions Trans = new Transactions();
-                Trans.startDate = txnfromDate;
-                Trans.endDate = txntoDate;
-                List<Transaction> transactions = new List<Transaction>();
-
-                DataTable collection = new DataTable();
-                DataTable Claim = new DataTable();
-                DataTable Payment = new DataTable();
-
-                collection = ReturnDt(sqlQuery5, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-                Claim = ReturnDt(sqlQuery4, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-                Payment = ReturnDt(sqlQuery6, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-
-                foreach (DataRow drow in collection.Rows)
-                {
-                    Transaction _transactions = new Transaction();
-                    _transactions.txnId = drow["TXNID"].ToString();
-                    _transactions.txnDate = drow["TXNDATE"].ToString();  
-                    _transactions.narration = "Collection";
-                    _transactions.type = drow["TYPE"].ToString();
-                    _transactions.amount = drow["AMOUNT"].ToString(); 
-                    transactions.Add(_transactions);
-                }
-
-                foreach (DataRow drow in Claim.Rows)
-                {
-                    Transaction _transactions = new Transaction();
-                    _transactions.txnId = drow["TXNID"].ToString();
-                    _transactions.txnDate = drow["TXNDATE"].ToString(); 
-                    _transactions.narration = "Claim";
-                    _transactions.type = drow["TYPE"].ToString();
-                    _transactions.amount = drow["Total Approved Amount"].ToString(); 
-                    transactions.Add(_transactions);
-                }
-
-                foreach (DataRow drow in Payment.Rows)
-                {
-                    Transaction _transactions = new Transaction();
-                    _transactions.txnId = drow["TXNID"].ToString();
-                    _transactions.txnDate = drow["TXNDATE"].ToString(); 
-                    _transactions.narration = "Payment";
-                    _transactions.type = drow["TYPE"].ToString(); 
-                    _transactions.amount = drow["AMOUNT"].ToString(); 
-                    transactions.Add(_transactions);
-                }
-
-                Trans.transaction = transactions;
-                AD.transactions = Trans;
-
-                _acc_res.accountData = AD;
-
-                MoneyBack moneyBack = new MoneyBack();
-                moneyBack.amount = "";
-                moneyBack.date = "";
-                moneyBack.description = "";
-
-                List<MoneyBack> _moneyBack = new List<MoneyBack>();
-                _moneyBack.Add(moneyBack);
-
-                MoneyBacks mbs = new MoneyBacks();
-                mbs.moneyBack = _moneyBack;
-                summary.moneyBacks = mbs;
-
-
-                ContractClause cc1 = new ContractClause();
-                cc1.title = "";
-                cc1.subLimit = "";
-                cc1.conditions = "";
-                cc1.exlcusions = "";
-                cc1.amount = "";
-                cc1.description = "";
-
-                List<ContractClause> cc = new List<ContractClause>();
-                cc.Add(cc1);
-
-                ContractClauses cc2 = new ContractClauses();
-                cc2.contractClause = cc;
-                summary.contractClauses = cc2;
-
-                Cover c1 = new Cover();
-                c1.amount = "";
-                c1.description = "";
-
-                List<Cover> c = new List<Cover>();
-                c.Add(c1);
-
-                Covers c2 = new Covers();
-                c2.cover = c;
-                summary.covers = c2;
-
-                acc_res.Add(_acc_res);
 
                 _fd.accounts = acc_res;
                 fd.Add(_fd);
@@ -450,29 +454,34 @@ namespace FipService
                     Message msg1 = WebOperationContext.Current.CreateTextResponse(respmessage, "application/json; charset=utf-8", Encoding.UTF8);
                     return msg1;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string message = ex.Message;
-                    Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                    Message msg1 = WebOperationContext.Current.CreateTextResponse(JsonConvert.SerializeObject(resp), "application/json; charset=utf-8", Encoding.UTF8);
                     return msg1;
                 }
             }
             catch (FormatException ex)
             {
                 string message = ex.Message;
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "text/plain; charset=utf-8", Encoding.UTF8);
                 return msg1;
             }
             catch (SerializationException)
             {
                 string message = "Invalid JSON format in the request.";
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "text/plain; charset=utf-8", Encoding.UTF8);
+                return msg1;
+            }
+            catch (WebFaultException<string> ex)
+            {
+                WebOperationContext.Current.OutgoingResponse.StatusCode = ex.StatusCode;
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(ex.Detail, "text/plain; charset=utf-8", Encoding.UTF8);
                 return msg1;
             }
             catch (Exception ex)
             {
                 string message = ex.Message;
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "application/json; charset=utf-8", Encoding.UTF8);
+                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "text/plain; charset=utf-8", Encoding.UTF8);
                 return msg1;
             }
         }

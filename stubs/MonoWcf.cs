@@ -14,7 +14,8 @@ namespace System.ServiceModel.Web
 {
     public static class WebOperationContextExtensions
     {
-        //// A raw body: Mono's encoder writes one only from its own RawMessage type.
+        //// A raw body: Mono's encoder writes one only from its own RawMessage type, and takes the
+        //// Content-Type and status from the reply's own HttpResponseMessageProperty.
         public static Message CreateTextResponse(this WebOperationContext context, string text, string contentType, Encoding encoding)
         {
             Type rawMessage = typeof(WebOperationContext).Assembly.GetType("System.ServiceModel.Dispatcher.WebMessageFormatter+RawMessage");
@@ -22,6 +23,7 @@ namespace System.ServiceModel.Web
             message.Properties[WebBodyFormatMessageProperty.Name] = new WebBodyFormatMessageProperty(WebContentFormat.Raw);
             HttpResponseMessageProperty response = new HttpResponseMessageProperty();
             response.Headers[HttpResponseHeader.ContentType] = contentType;
+            response.StatusCode = context.OutgoingResponse.StatusCode;
             message.Properties[HttpResponseMessageProperty.Name] = response;
             return message;
         }

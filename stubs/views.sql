@@ -3,7 +3,7 @@ CREATE TABLE IF NOT EXISTS VW_INSURANCE_PROFILE__HOLDER_MV
 (
     policy_number text, "POLICY HOLDER NAME" text, "POLICY HOLDER DOB" text, TELEPHONE_1 text,
     "Nominee name" text, "Landline Number" text, "Address Line 1" text, "Address Line 2" text,
-    "Address Line 3" text, EMAIL1 text, "PAN Number" text, "CKYC Status" boolean
+    "Address Line 3" text, EMAIL1 text, "PAN Number" text, "CKYC Status" numeric
 );
 
 CREATE TABLE IF NOT EXISTS VW_INSURANCE_PROFILE_RIDER_MV
