@@ -210,7 +210,7 @@ namespace FipService
                 string sqlQuery6 = "SELECT * FROM VW_INSURANCE_Transactions_PAYMENT_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
 
                 RespStruct resp = new RespStruct();
-                string connectionString = ConfigurationManager.ConnectionStrings["conOracle_Live"].ConnectionString.ToString();
+                string connectionString = ConfigurationManager.ConnectionStrings["conOracle_Live"].ConnectionString;
 
                 DateTime fromDateParsed = DateTime.Parse(req.FIDataRange.from, null, DateTimeStyles.AdjustToUniversal);
                 string fromDate = fromDateParsed.ToString("dd/MM/yyyy");
@@ -218,19 +218,12 @@ namespace FipService
                 DateTime toDateParsed = DateTime.Parse(req.FIDataRange.to, null, DateTimeStyles.AdjustToUniversal);
                 string toDate = toDateParsed.ToString("dd/MM/yyyy");
 
-                FIDataRange txnrange = new FIDataRange();
-                txnrange = req.FIDataRange;
-                string source = txnrange.from.ToString();
-                string txnfromDate = DateTime.ParseExact(source, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
-                source = txnrange.to.ToString();
-                string txntoDate = DateTime.ParseExact(source, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
+                string txnfromDate = DateTime.ParseExact(req.FIDataRange.from, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
+                string txntoDate = DateTime.ParseExact(req.FIDataRange.to, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture).ToString();
 
                 resp.ver = "1.1.2";
                 resp.timestamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fff");
-                Guid g = Guid.NewGuid();
-                string GuildString = g.ToString("D").Substring(0, 8) + "-" + g.ToString("D").Substring(9, 4) + "-" + g.ToString("D").Substring(14, 4) + "-" + g.ToString("D").Substring(19, 4) + "-" + g.ToString("D").Substring(24);
-
-                resp.txnid = GuildString;
+                resp.txnid = Guid.NewGuid().ToString("D");
                 resp.outputFormat = "json";
 
                 List<FipDatum> fd = new List<FipDatum>();
@@ -248,8 +241,7 @@ namespace FipService
                     holders.type = "Single";
                     List<Holder> _Holder = new List<Holder>();
 
-                    DataTable dt1;
-                    dt1 = ReturnDt(sqlQuery1, connectionString, acc.policyNumber.Trim());
+                    DataTable dt1 = ReturnDt(sqlQuery1, connectionString, acc.policyNumber.Trim());
 
                     foreach (DataRow drow in dt1.Rows)
                     {
@@ -277,11 +269,10 @@ namespace FipService
                     Profile.holders = holders;
 
 
-                    DataTable dt2 = new DataTable();
                     List<Rider> _Rider = new List<Rider>();
                     Riders _Riders = new Riders();
 
-                    dt2 = ReturnDt(sqlQuery2, connectionString, acc.policyNumber.Trim());
+                    DataTable dt2 = ReturnDt(sqlQuery2, connectionString, acc.policyNumber.Trim());
 
                     foreach (DataRow drow in dt2.Rows)
                     {
@@ -305,8 +296,7 @@ namespace FipService
 
                     Summary summary = new Summary();
 
-                    DataTable dt3 = new DataTable();
-                    dt3 = ReturnDt(sqlQuery3, connectionString, acc.policyNumber.Trim());
+                    DataTable dt3 = ReturnDt(sqlQuery3, connectionString, acc.policyNumber.Trim());
 
                     foreach (DataRow drow in dt3.Rows)
                     {
@@ -337,13 +327,9 @@ namespace FipService
                     Trans.endDate = txntoDate;
                     List<Transaction> transactions = new List<Transaction>();
 
-                    DataTable collection = new DataTable();
-                    DataTable Claim = new DataTable();
-                    DataTable Payment = new DataTable();
-
-                    collection = ReturnDt(sqlQuery5, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-                    Claim = ReturnDt(sqlQuery4, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-                    Payment = ReturnDt(sqlQuery6, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    DataTable collection = ReturnDt(sqlQuery5, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    DataTable Claim = ReturnDt(sqlQuery4, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    DataTable Payment = ReturnDt(sqlQuery6, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
 
                     foreach (DataRow drow in collection.Rows)
                     {
@@ -451,38 +437,29 @@ namespace FipService
                     htbl.Add("@ResMessage", respmessage);
                     DAL.execute_sprc("SP_UpdateLogs", htbl);
 
-                    Message msg1 = WebOperationContext.Current.CreateTextResponse(respmessage, "application/json; charset=utf-8", Encoding.UTF8);
-                    return msg1;
+                    return WebOperationContext.Current.CreateTextResponse(respmessage, "application/json; charset=utf-8", Encoding.UTF8);
                 }
                 catch (Exception)
                 {
-                    Message msg1 = WebOperationContext.Current.CreateTextResponse(JsonConvert.SerializeObject(resp), "application/json; charset=utf-8", Encoding.UTF8);
-                    return msg1;
+                    return WebOperationContext.Current.CreateTextResponse(JsonConvert.SerializeObject(resp), "application/json; charset=utf-8", Encoding.UTF8);
                 }
             }
             catch (FormatException ex)
             {
-                string message = ex.Message;
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "text/plain; charset=utf-8", Encoding.UTF8);
-                return msg1;
+                return WebOperationContext.Current.CreateTextResponse(ex.Message, "text/plain; charset=utf-8", Encoding.UTF8);
             }
             catch (SerializationException)
             {
-                string message = "Invalid JSON format in the request.";
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "text/plain; charset=utf-8", Encoding.UTF8);
-                return msg1;
+                return WebOperationContext.Current.CreateTextResponse("Invalid JSON format in the request.", "text/plain; charset=utf-8", Encoding.UTF8);
             }
             catch (WebFaultException<string> ex)
             {
                 WebOperationContext.Current.OutgoingResponse.StatusCode = ex.StatusCode;
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(ex.Detail, "text/plain; charset=utf-8", Encoding.UTF8);
-                return msg1;
+                return WebOperationContext.Current.CreateTextResponse(ex.Detail, "text/plain; charset=utf-8", Encoding.UTF8);
             }
             catch (Exception ex)
             {
-                string message = ex.Message;
-                Message msg1 = WebOperationContext.Current.CreateTextResponse(message, "text/plain; charset=utf-8", Encoding.UTF8);
-                return msg1;
+                return WebOperationContext.Current.CreateTextResponse(ex.Message, "text/plain; charset=utf-8", Encoding.UTF8);
             }
         }
 
@@ -511,7 +488,6 @@ namespace FipService
                             try
                             {
                                 con.Open();
-                                dt = new DataTable();
                                 sda.Fill(dt);
                             }
                             catch (Exception)
