@@ -197,17 +197,17 @@ namespace FipService
         {
             try
             {
-                string sqlQuery1 = "select * from VW_INSURANCE_PROFILE__HOLDER_MV where policy_number = :policyNumber";
+                string holderQuery = "select * from VW_INSURANCE_PROFILE__HOLDER_MV where policy_number = :policyNumber";
 
-                string sqlQuery2 = "SELECT * FROM VW_INSURANCE_PROFILE_RIDER_MV WHERE policy_number = :policyNumber";
+                string riderQuery = "SELECT * FROM VW_INSURANCE_PROFILE_RIDER_MV WHERE policy_number = :policyNumber";
 
-                string sqlQuery3 = "SELECT * FROM VW_Insurance_Summary_MV WHERE POLICYNUMBER = :policyNumber";
+                string summaryQuery = "SELECT * FROM VW_Insurance_Summary_MV WHERE POLICYNUMBER = :policyNumber";
 
-                string sqlQuery4 = "SELECT * FROM VW_INSURANCE_Transactions_CLAIM_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
+                string claimQuery = "SELECT * FROM VW_INSURANCE_Transactions_CLAIM_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
 
-                string sqlQuery5 = "SELECT * FROM VW_INSURANCE_Transactions_COllection_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
+                string collectionQuery = "SELECT * FROM VW_INSURANCE_Transactions_COllection_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
 
-                string sqlQuery6 = "SELECT * FROM VW_INSURANCE_Transactions_PAYMENT_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
+                string paymentQuery = "SELECT * FROM VW_INSURANCE_Transactions_PAYMENT_MV WHERE policy_number = :policyNumber AND TXNDATE BETWEEN TO_DATE(:fromDate, 'DD/MM/YYYY') AND TO_DATE(:toDate, 'DD/MM/YYYY')";
 
                 RespStruct resp = new RespStruct();
                 string connectionString = ConfigurationManager.ConnectionStrings["conOracle_Live"].ConnectionString;
@@ -241,7 +241,7 @@ namespace FipService
                     holders.type = "Single";
                     List<Holder> _Holder = new List<Holder>();
 
-                    DataTable dt1 = ReturnDt(sqlQuery1, connectionString, acc.policyNumber.Trim());
+                    DataTable dt1 = ReturnDt(holderQuery, connectionString, acc.policyNumber.Trim());
 
                     foreach (DataRow drow in dt1.Rows)
                     {
@@ -272,7 +272,7 @@ namespace FipService
                     List<Rider> _Rider = new List<Rider>();
                     Riders _Riders = new Riders();
 
-                    DataTable dt2 = ReturnDt(sqlQuery2, connectionString, acc.policyNumber.Trim());
+                    DataTable dt2 = ReturnDt(riderQuery, connectionString, acc.policyNumber.Trim());
 
                     foreach (DataRow drow in dt2.Rows)
                     {
@@ -296,7 +296,7 @@ namespace FipService
 
                     Summary summary = new Summary();
 
-                    DataTable dt3 = ReturnDt(sqlQuery3, connectionString, acc.policyNumber.Trim());
+                    DataTable dt3 = ReturnDt(summaryQuery, connectionString, acc.policyNumber.Trim());
 
                     foreach (DataRow drow in dt3.Rows)
                     {
@@ -327,41 +327,41 @@ namespace FipService
                     Trans.endDate = txntoDate;
                     List<Transaction> transactions = new List<Transaction>();
 
-                    DataTable collection = ReturnDt(sqlQuery5, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-                    DataTable Claim = ReturnDt(sqlQuery4, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
-                    DataTable Payment = ReturnDt(sqlQuery6, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    DataTable collection = ReturnDt(collectionQuery, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    DataTable Claim = ReturnDt(claimQuery, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
+                    DataTable Payment = ReturnDt(paymentQuery, connectionString, acc.policyNumber.Trim(), fromDate, toDate);
 
                     foreach (DataRow drow in collection.Rows)
                     {
-                        Transaction _transactions = new Transaction();
-                        _transactions.txnId = drow["TXNID"].ToString();
-                        _transactions.txnDate = drow["TXNDATE"].ToString();  
-                        _transactions.narration = "Collection";
-                        _transactions.type = drow["TYPE"].ToString();
-                        _transactions.amount = drow["AMOUNT"].ToString(); 
-                        transactions.Add(_transactions);
+                        Transaction transaction = new Transaction();
+                        transaction.txnId = drow["TXNID"].ToString();
+                        transaction.txnDate = drow["TXNDATE"].ToString();  
+                        transaction.narration = "Collection";
+                        transaction.type = drow["TYPE"].ToString();
+                        transaction.amount = drow["AMOUNT"].ToString(); 
+                        transactions.Add(transaction);
                     }
 
                     foreach (DataRow drow in Claim.Rows)
                     {
-                        Transaction _transactions = new Transaction();
-                        _transactions.txnId = drow["TXNID"].ToString();
-                        _transactions.txnDate = drow["TXNDATE"].ToString(); 
-                        _transactions.narration = "Claim";
-                        _transactions.type = drow["TYPE"].ToString();
-                        _transactions.amount = drow["Total Approved Amount"].ToString(); 
-                        transactions.Add(_transactions);
+                        Transaction transaction = new Transaction();
+                        transaction.txnId = drow["TXNID"].ToString();
+                        transaction.txnDate = drow["TXNDATE"].ToString(); 
+                        transaction.narration = "Claim";
+                        transaction.type = drow["TYPE"].ToString();
+                        transaction.amount = drow["Total Approved Amount"].ToString(); 
+                        transactions.Add(transaction);
                     }
 
                     foreach (DataRow drow in Payment.Rows)
                     {
-                        Transaction _transactions = new Transaction();
-                        _transactions.txnId = drow["TXNID"].ToString();
-                        _transactions.txnDate = drow["TXNDATE"].ToString(); 
-                        _transactions.narration = "Payment";
-                        _transactions.type = drow["TYPE"].ToString(); 
-                        _transactions.amount = drow["AMOUNT"].ToString(); 
-                        transactions.Add(_transactions);
+                        Transaction transaction = new Transaction();
+                        transaction.txnId = drow["TXNID"].ToString();
+                        transaction.txnDate = drow["TXNDATE"].ToString(); 
+                        transaction.narration = "Payment";
+                        transaction.type = drow["TYPE"].ToString(); 
+                        transaction.amount = drow["AMOUNT"].ToString(); 
+                        transactions.Add(transaction);
                     }
 
                     Trans.transaction = transactions;
@@ -382,31 +382,31 @@ namespace FipService
                     summary.moneyBacks = mbs;
 
 
-                    ContractClause cc1 = new ContractClause();
-                    cc1.title = "";
-                    cc1.subLimit = "";
-                    cc1.conditions = "";
-                    cc1.exlcusions = "";
-                    cc1.amount = "";
-                    cc1.description = "";
+                    ContractClause contractClause = new ContractClause();
+                    contractClause.title = "";
+                    contractClause.subLimit = "";
+                    contractClause.conditions = "";
+                    contractClause.exlcusions = "";
+                    contractClause.amount = "";
+                    contractClause.description = "";
 
-                    List<ContractClause> cc = new List<ContractClause>();
-                    cc.Add(cc1);
+                    List<ContractClause> contractClauseList = new List<ContractClause>();
+                    contractClauseList.Add(contractClause);
 
-                    ContractClauses cc2 = new ContractClauses();
-                    cc2.contractClause = cc;
-                    summary.contractClauses = cc2;
+                    ContractClauses contractClauses = new ContractClauses();
+                    contractClauses.contractClause = contractClauseList;
+                    summary.contractClauses = contractClauses;
 
-                    Cover c1 = new Cover();
-                    c1.amount = "";
-                    c1.description = "";
+                    Cover cover = new Cover();
+                    cover.amount = "";
+                    cover.description = "";
 
-                    List<Cover> c = new List<Cover>();
-                    c.Add(c1);
+                    List<Cover> coverList = new List<Cover>();
+                    coverList.Add(cover);
 
-                    Covers c2 = new Covers();
-                    c2.cover = c;
-                    summary.covers = c2;
+                    Covers covers = new Covers();
+                    covers.cover = coverList;
+                    summary.covers = covers;
 
                     acc_res.Add(_acc_res);
                 }
